@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.EhGenerics;
+using Oblatix.ManicTime.Shared.GenericExtensions;
+
+using Microsoft.AspNetCore.DataProtection.Repositories;
+using Microsoft.Extensions.Logging;
+
+/// <summary>
+/// Stores data-protection key elements as compressed files named "&lt;friendlyName&gt;.xml" under
+/// the data folder's data-protection path.
+/// </summary>
+class FileXmlRepository:IXmlRepository
+{
+    private readonly IGlobalAppSettingsSnapshot ss;
+    private readonly ILogger logger;
+
+    public FileXmlRepository(IGlobalAppSettingsSnapshot ss, ILoggerFactory loggerFactory)
+    {
+        this.ss=ss;
+        this.logger=loggerFactory.CreateLogger<ManicTimeAuthenticationModule>();
+    }
+
+
+    public IReadOnlyCollection<XElement> GetAllElements()
+    {
+        var dataProtectionDir=this.GetDirectoryInfo();
+
+        // No folder yet means no keys; an empty result is returned rather than creating the folder
+        // on read.
+        if(!dataProtectionDir.Exists)
+            return Array.Empty<XElement>();
+
+
+        return
+            dataProtectionDir
+              .EnumerateFileSystemInfos("*.xml", SearchOption.TopDirectoryOnly)
+              .Select(this.TryDeserialize)
+              .Where(x => x != null).Cast<XElement>()
+              .ToArray();
+    }
+
+    private XElement? TryDeserialize(FileSystemInfo fi)
+    {
+        return this.TryDeserialize(fi.FullName);
+    }
+
+    private XElement? TryDeserialize(string filePath)
+    {
+        try
+        {
+            var fileContents=File.ReadAllBytes(filePath);
+            var element=XmlByteSerializer.Decompress(fileContents);
+            return element;
+        }
+        catch(Exception ex)
+        {
+            this.logger.LogError(ex, "Exception deserializing data protection xml file '{FilePath}'", filePath);
+
+            // A file that cannot be read or decompressed is deleted after logging, so it is not
+            // retried on the next read.
+            File.Delete(filePath);
+        }
+
+
+        return null;
+    }
+
+    public void StoreElement(XElement? element, string friendlyName)
+    {
+        if(element==null)
+            throw new ArgumentNullException(nameof(element));
+
+
+        // Every character of the name must fall between 161 and 258 inclusive; an empty name, or
+        // one containing ASCII, is rejected before any file is touched.
+        if(String.IsNullOrEmpty(friendlyName)||!friendlyName.All(x=>x.Between((char)161, (char)258)))
+            throw new InvalidOperationException($"Provided friendlyName '{friendlyName}' is not valid.");
+
+
+        var dataProtectionDir=this.GetDirectoryInfo();
+
+        // The folder is created on the first write, since reads never create it.
+        if(!dataProtectionDir.Exists)
+            dataProtectionDir.Create();
+
+
+        var fileName=Path.Combine(dataProtectionDir.FullName, friendlyName+".xml");
+
+        this.logger.LogInformation("Storing data protection key: {FriendlyName} ({FullName})", friendlyName, fileName);
+
+        // A key stored under an existing name overwrites that file.
+        File.WriteAllBytes(fileName, XmlByteSerializer.Compress(element));
+    }
+
+    private DirectoryInfo GetDirectoryInfo()
+    {
+        return new DirectoryInfo(Path.Combine(this.ss.DataDir(), DataProtectionSettings.Path));
+    }
+}

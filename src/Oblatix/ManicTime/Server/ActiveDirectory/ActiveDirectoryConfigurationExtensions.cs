@@ -1,0 +1,19 @@
+using System;
+
+using Autofac;
+
+namespace Oblatix.ManicTime.Server.ActiveDirectory
+{
+    public static class ActiveDirectoryConfigurationExtensions
+    {
+        public static ContainerBuilder RegisterActiveDirectory(this ContainerBuilder builder)
+        {
+            // Directory lookup is registered only on Windows; on other platforms no
+            // IActiveDirectoryApi is registered.
+            if(OperatingSystem.IsWindows())
+                builder.RegisterType<WindowsActiveDirectoryApi>().As<IActiveDirectoryApi>().SingleInstance();
+
+            return builder;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.ActiveDirectory
+{
+    /// <summary>
+    /// A directory domain, identified only by its name.
+    /// </summary>
+    public record ActiveDirectoryDomain(string Name);
+}

@@ -1,0 +1,33 @@
+using Oblatix.ManicTime.Server.App;
+using Oblatix.ManicTime.Server.App.Configs.Storage;
+using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Diagnostics.Clients;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Http;
+using Oblatix.ManicTime.Shared.Reports.Presenting.Computing;
+using Oblatix.ManicTime.Shared.Timelines.Ranges;
+using Oblatix.ManicTime.Shared.Security;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup;
+
+public class SetupPostViewModel
+{
+    public string ServerUrl { get; set; }
+    public string DataFolderOption { get; set; }
+    public string DataFolder { get; set; }
+    public string LogOnAs { get; set; }
+
+    public string ClientUsername { get; set; }
+
+    public string ClientPassword { get; set; }
+
+    public bool UpdateClientPassword { get; set; }
+    public bool UpdatePassword { get; set; }
+    public bool LogOnAsFollowingMtAuth { get; set; }
+    public string ClientUsernameMtAuth { get; set; }
+
+    public bool SendAsFollowingUser { get; set; }
+}

@@ -1,0 +1,17 @@
+using Autofac;
+
+namespace Oblatix.ManicTime.Server.PrimaryTeams;
+
+public static class PrimaryTeamsConfigurationExtensions
+{
+	public static ContainerBuilder RegisterPrimaryTeams(this ContainerBuilder builder)
+	{
+		// Single instances so the startup service and observer share one scheduler and one
+		// subscription.
+		builder.RegisterType<PrimaryTeamSavedObserver>().SingleInstance();
+		builder.RegisterType<PrimaryTeamUpdater>().SingleInstance();
+		builder.RegisterType<PrimaryTeamUpdaterScheduler>().SingleInstance();
+
+		return builder;
+	}
+}

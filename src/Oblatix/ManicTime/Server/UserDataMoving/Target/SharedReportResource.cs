@@ -1,0 +1,24 @@
+using Oblatix.ManicTime.Server.SharedReports;
+
+namespace Oblatix.ManicTime.Server.UserDataMoving.Target;
+
+public class SharedReportResource {
+  public int Id { get; set; }
+  public string Hash { get; set; }
+  public string Name { get; set; }
+  public string[] TagCombinations { get; set; }
+  public int BillableFilterType { get; set; }
+
+  /// <summary>
+  /// TagCombinations is the same array instance as the source's, so changing one changes the other.
+  /// </summary>
+  public static SharedReportResource Create(SharedReport sharedReport) {
+    return new SharedReportResource {
+        Id = sharedReport.Id,
+        Hash = sharedReport.Hash,
+        Name = sharedReport.Name,
+        TagCombinations = sharedReport.TagCombinations,
+        BillableFilterType = sharedReport.BillableFilterType
+    };
+  }
+}

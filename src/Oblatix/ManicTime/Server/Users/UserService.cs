@@ -1,0 +1,748 @@
+namespace Oblatix.ManicTime.Server.Users;
+
+using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.Versioning;
+using System.Security.Principal;
+using Categories;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Mail;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Routing;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Reports.ProductivityAndCategories.Compute;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Setup;
+using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.IntranetLookup.Shared;
+using Oblatix.ManicTime.Server.UiLoginLogging;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Microsoft.AspNetCore.Hosting;
+using Oblatix.ManicTime.Shared.Densities;
+using Oblatix.ManicTime.Shared.Dto.Notifications;
+using Oblatix.ManicTime.Shared.Dto.Timelines;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Shared.Files;
+using Oblatix.ManicTime.Shared.Settings;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Primitives;
+using Oblatix.ManicTime.Shared.Licensing;
+using Oblatix.ManicTime.Shared.Multitenancy.Users;
+using Oblatix.ManicTime.Shared.Polyfilling.Extensions;
+using System.Security.Claims;
+
+public partial class UserService(
+    IUserDatabase userDatabase,
+    ServerRoleDatabase serverRoleDatabase,
+    TeamDatabase teamDatabase,
+    LeaveService leaveService,
+    LeaveTypeDatabase leaveTypeDatabase,
+    IWindowsUserFinder windowsUserFinder,
+    ITimelineService timelineService,
+    PasswordHasher passwordHasher,
+    ScreenshotsDiagnosticsService screenshotsDiagnosticsService,
+    GlobalAppSettings globalAppSettings,
+    ILogger<UserService> logger,
+    TokenGenerator tokenGenerator,
+    IUserContextScopeFactory userContextScopeFactory,
+    IMultitenancySettings multitenancySettings,
+    NotificationService notificationService,
+    IServiceProvider serviceProvider,
+    TagCombinationListDatabase tagCombinationListDatabase,
+    AnnualLeaveDatabase annualLeaveDatabase,
+    AssignmentUpdaterFactory assignmentUpdaterFactory,
+    TimeProvider timeProvider) : IUserService
+{
+    public bool CanEditUsers => true;
+    /// <summary>
+    /// The lock keyed by value is created here, but no method in this class takes it.
+    /// </summary>
+    private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
+    private readonly LicenseService _licenseReader = serviceProvider.GetRequiredService<LicenseService>();
+
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+    {
+        // The user is loaded before deletion, so a missing id is handled by GetUserAsync rather
+        // than by DeleteAsync.
+        var user = await userDatabase
+            .GetUserAsync(userId, cancellationToken)
+            .ConfigureAwait(false);
+
+        await userDatabase
+            .DeleteAsync(user.Id, cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+    {
+        using var _ = PerformanceLogger.DebugLog($"{nameof(UserService)}.{nameof(RemoveAllDeletedUserReferencesAsync)}");
+        const int pageSize = 100;
+        var pageNumber = 0;
+        List<int> deletedUserIds;
+        // Paging stops at the first short page or when cancellation is requested. If
+        // RemoveAllReferencesToUserAsync removes rows from the deleted set, later offsets move,
+        // and some ids may only be reached by a later run.
+        do
+        {
+            deletedUserIds = await userDatabase
+                .ReadDeletedUserIdsPageAsync(pageSize, pageNumber * pageSize, cancellationToken)
+                .ConfigureAwait(false);
+            foreach (var deletedUserId in deletedUserIds)
+            {
+                await userDatabase
+                    .RemoveAllReferencesToUserAsync(deletedUserId, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            ++pageNumber;
+        } while (deletedUserIds.Count == pageSize &&
+                 !cancellationToken.IsCancellationRequested);
+    }
+
+    [SupportedOSPlatform("windows")]
+    public async Task UpdateUserDetailsFromActiveDirectoryAsync(
+        IEnumerable<ServerUser> users,
+        CancellationToken cancellationToken)
+    {
+        foreach (var user in users)
+        {
+            // Only directory users carry a SID as their username. Non-directory users and
+            // usernames that don't parse are skipped.
+            if (!user.IsAdUser)
+            {
+                continue;
+            }
+
+            System.Security.Principal.SecurityIdentifier sid;
+            try
+            {
+                sid = new(user.UserSource.Username);
+            }
+            catch (ArgumentException)
+            {
+                continue;
+            }
+
+            var adUser = await windowsUserFinder
+                .GetUserAsync(sid, cancellationToken)
+                .ConfigureAwait(false);
+            if (adUser is null)
+            {
+                continue;
+            }
+
+            var newName = adUser.DisplayName;
+            var newEmail = adUser.Email;
+            // A null directory value never overwrites a stored name or e-mail, and a row is only
+            // saved when something actually changed.
+            var nameChanged = newName is not null && newName != user.UserSource.Name;
+            var emailChanged = newEmail is not null && newEmail != user.UserSource.Email;
+
+            if (!nameChanged && !emailChanged)
+            {
+                continue;
+            }
+
+            if (nameChanged)
+            {
+                user.UserSource.Name = newName;
+            }
+
+            if (emailChanged)
+            {
+                user.UserSource.Email = newEmail;
+            }
+
+            await userDatabase
+                .SaveAsync(user, cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
+    [SupportedOSPlatform("windows")]
+    public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
+    {
+        var users = await userDatabase
+            .ReadUncachedUsersAsync(cancellationToken)
+            .ConfigureAwait(false);
+        var adUsers = users.Where(u => u.IsAdUser).ToList();
+
+        // Resolve SIDs and group by SID to find stale duplicate records
+        var usersWithSid = new List<(ServerUser User, string Sid)>();
+        foreach (var user in adUsers)
+        {
+            try
+            {
+                var sid = new System.Security.Principal.SecurityIdentifier(user.UserSource.Username);
+                usersWithSid.Add((user, sid.Value));
+            }
+            catch (ArgumentException)
+            {
+                // Not a valid SID, skip
+            }
+        }
+
+        var duplicateGroups = usersWithSid
+            .GroupBy(u => u.Sid, StringComparer.OrdinalIgnoreCase)
+            .Where(g => g.Count() > 1);
+
+        foreach (var group in duplicateGroups)
+        {
+            var staleUsers = group.Where(u => u.User.IsDeleted == true).ToList();
+            var activeUsers = group.Where(u => u.User.IsDeleted != true).ToList();
+
+            // References on each stale row move to the first active row of the group. A group that
+            // only has deleted rows is left untouched here and is handled by the recreate pass at
+            // the end.
+            foreach (var (staleUser, _) in staleUsers)
+            {
+                if (activeUsers.Count > 0)
+                {
+                    await userDatabase
+                        .RemoveAllReferencesToUserWithoutDeletingAppSettingsAsync(staleUser.Id, activeUsers[0].User.Id, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+            }
+        }
+
+        // Re-fetch after cleanup
+        users = await userDatabase
+            .ReadUncachedUsersAsync(cancellationToken)
+            .ConfigureAwait(false);
+        adUsers = users
+            .Where(u => u.IsAdUser)
+            .Where(u => u.IsDeleted != true)
+            .ToList();
+
+        // Update display names
+        var usernameGroups = adUsers.GroupBy(u => u.UserSource.Username);
+        var updatedUsers = new HashSet<ServerUser>();
+        foreach (var group in usernameGroups)
+        {
+            System.Security.Principal.SecurityIdentifier sid;
+            try
+            {
+                sid = new(group.Key);
+            }
+            catch (ArgumentException) { continue; }
+
+            var adUser = await windowsUserFinder
+                .GetUserAsync(sid, cancellationToken)
+                .ConfigureAwait(false);
+
+            // When the directory has no entry, the username itself becomes the display name.
+            var adName = adUser?.DisplayName ?? group.Key;
+            var isDuplicateName = group.Count() > 1;
+
+            foreach (var user in group)
+            {
+                // Active rows that share a username get the username appended to their name so
+                // they can be told apart, for example "Ann Lee (S-1-5-...)".
+                var desiredName = isDuplicateName
+                    ? $"{adName} ({user.UserSource.Username})"
+                    : adName;
+
+                if (user.UserSource.Name != desiredName)
+                {
+                    user.UserSource.Name = desiredName;
+                    updatedUsers.Add(user);
+                }
+            }
+        }
+
+        // Save individually with retries
+        foreach (var user in updatedUsers)
+        {
+            // Each save is tried up to three times, with a 2-second wait between tries. The
+            // exception filter lets the third failure propagate and stop the remaining saves.
+            for (var attempt = 0; attempt < 3; ++attempt)
+            {
+                try
+                {
+                    await userDatabase
+                        .SaveAsync(user, cancellationToken)
+                        .ConfigureAwait(false);
+                    break;
+                }
+                catch (Exception) when (attempt < 2)
+                {
+                    await Task.Delay(2000, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+            }
+        }
+
+        // Recreate fresh records for deleted users that have no active record.
+        var freshUsers = await userDatabase
+            .ReadUncachedUsersAsync(cancellationToken)
+            .ConfigureAwait(false);
+        var deletedAdUsers = freshUsers
+            .Where(u => u.IsAdUser && u.IsDeleted == true)
+            .ToList();
+        var activeAdUsersSet = freshUsers
+            .Where(u => u.IsAdUser && u.IsDeleted != true)
+            .ToList();
+
+        foreach (var deletedUser in deletedAdUsers)
+        {
+            System.Security.Principal.SecurityIdentifier sid;
+            try
+            {
+                sid = new(deletedUser.UserSource.Username);
+            }
+            catch (ArgumentException) { continue; }
+
+            // Only recreate if there are no active records for this SID
+            var sidStr = sid.Value;
+            // SIDs are compared in their normalized form because stored usernames may differ in
+            // format or case.
+            var hasActive = activeAdUsersSet.Any(u =>
+            {
+                try { return new System.Security.Principal.SecurityIdentifier(u.UserSource.Username).Value == sidStr; }
+                catch (ArgumentException) { return false; }
+            });
+
+            if (hasActive)
+            {
+                continue;
+            }
+
+            var adUser = await windowsUserFinder
+                .GetUserAsync(sid, cancellationToken)
+                .ConfigureAwait(false);
+            if (adUser is null)
+            {
+                continue;
+            }
+
+            var newName = adUser.DisplayName;
+            // If an active row already uses the directory name, the username is appended to the
+            // new name so the two rows don't share one.
+            if (freshUsers.Any(u =>
+                    u.UserSource.Name == newName &&
+                    (u.IsDeleted != true)))
+            {
+                newName = $"{newName} ({deletedUser.UserSource.Username})";
+            }
+
+            await userDatabase
+                .CreateAsync(new UserSourceDto
+                {
+                    Username = deletedUser.UserSource.Username,
+                    Name = newName,
+                    Email = adUser.Email ?? deletedUser.UserSource.Email ?? "automatic@data.storage",
+                    IsAutomaticLogon = deletedUser.IsAutomaticLogon,
+                    IsAdUser = true,
+                }, cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
+    public async Task<ServerUser[]> GetOrCreateUsersAsync(
+        IEnumerable<IUserSource> userSources,
+        CancellationToken cancellationToken)
+    {
+        var results = new ConcurrentBag<ServerUser>();
+        // With maxConcurrency set to 1 the sources are processed one after another. The result
+        // order follows the ConcurrentBag, not the input order.
+        await userSources
+            .Select(us => (Func<Task>)(async () => results.Add(
+                (await GetOrCreateUserAsync(us, cancellationToken).ConfigureAwait(false)).User)))
+            .RunAsTasksInParallelAsync(cancellationToken, maxConcurrency: 1)
+            .ConfigureAwait(false);
+        return results.ToArray();
+    }
+
+    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(
+        IUserSource userSource,
+        CancellationToken cancellationToken)
+    {
+        var defaultTeamStep = await globalAppSettings.GetAsync(
+                SetupSettings.AssignJoinedUsersToDefaultTeamSetting,
+                cancellationToken)
+            .ConfigureAwait(false);
+        var makeAdminStep = await globalAppSettings.GetAsync(
+                SetupSettings.MakeJoinedUsersAdminSetting,
+                cancellationToken)
+            .ConfigureAwait(false);
+
+        var actualUserSource = userSource;
+        var user = await userDatabase
+            .TryGetUserAsync(actualUserSource, cancellationToken)
+            .ConfigureAwait(false);
+
+        // If username is a valid SID and no user found by SID, check for
+        // deleted records with a preserved username (unique index works here).
+        if (user is null)
+        {
+            string? existingUsername = null;
+            try
+            {
+                existingUsername = new System.Security.Principal.SecurityIdentifier(userSource.Username).Value;
+                var uncached = await userDatabase
+                    .ReadUncachedUsersAsync(cancellationToken)
+                    .ConfigureAwait(false);
+                // The match compares the normalized SID string without regard to case. This lets a
+                // soft-deleted row be revived instead of a duplicate row being inserted.
+                var usernameMatch = uncached.FirstOrDefault(u =>
+                    u.IsDeleted == true &&
+                    u.UserSource.Username.Equals(existingUsername, StringComparison.OrdinalIgnoreCase));
+                if (usernameMatch is not null)
+                {
+                    user = usernameMatch;
+                    if (usernameMatch.IsDeleted == true)
+                    {
+                        await userDatabase
+                            .UpsertFreshUserRecordAsync(usernameMatch, actualUserSource, cancellationToken)
+                            .ConfigureAwait(false);
+                    }
+                }
+            }
+            catch (ArgumentException)
+            {
+                // Not a SID, skip
+            }
+        }
+
+        try
+        {
+            // A unique-index violation means a concurrent or earlier request already wrote a row
+            // for this username or source guid. The handler looks that row up uncached, revives it
+            // first if it is soft-deleted, and then retries GetOrCreateAsync once. Any other
+            // exception, or a violation with no matching row, is rethrown.
+            user ??= await userDatabase
+                .GetOrCreateAsync(actualUserSource, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (Exception ex) when (
+            ex.Message.Contains("UQ_Users_Username") ||
+            ex.Message.Contains("UQ_Users_UserSourceGuid") ||
+            ex.Message.Contains("UQ_Users_UserSourceUsername"))
+        {
+            // Unique index violation — find the existing record that conflicts
+            var uncached = await userDatabase
+                .ReadUncachedUsersAsync(cancellationToken)
+                .ConfigureAwait(false);
+            var conflicting = uncached.FirstOrDefault(u =>
+                string.Equals(u.UserSource.Username, actualUserSource.Username, StringComparison.OrdinalIgnoreCase) ||
+                u.UserSource.UserSourceGuid == actualUserSource.UserSourceGuid);
+
+            if (conflicting is not null)
+            {
+                if (conflicting.IsDeleted == true)
+                {
+                    await userDatabase
+                        .UpsertFreshUserRecordAsync(conflicting, actualUserSource, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                user = await userDatabase
+                    .GetOrCreateAsync(actualUserSource, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            else
+            {
+                throw;
+            }
+        }
+
+        bool isFirstUser;
+
+        // The flag is set before the one-time setup work below runs. A later call therefore skips
+        // the setup even if this call fails partway through it.
+        if (globalAppSettings.GetValueOrDefault(SetupSettings.InitialUsersSetupDoneSetting, false))
+        {
+            isFirstUser = false;
+        }
+        else
+        {
+            await globalAppSettings.SetAsync(SetupSettings.InitialUsersSetupDoneSetting, true, cancellationToken).ConfigureAwait(false);
+
+            var serverRoleSetting = await globalAppSettings.GetAsync(SetupSettings.AdministratorRoleIdSetting, cancellationToken).ConfigureAwait(false);
+            ServerRole adminRole;
+            if (serverRoleSetting.ValueJson == "")
+            {
+                adminRole = await serverRoleDatabase.GetRandomAdministratorRoleAsync(cancellationToken).ConfigureAwait(false);
+                await globalAppSettings.SetAsync(SetupSettings.AdministratorRoleIdSetting, adminRole.Id, cancellationToken).ConfigureAwait(false);
+            }
+            else
+            {
+                adminRole = await serverRoleDatabase.GetServerRoleAsync(serverRoleSetting.ValueData, cancellationToken).ConfigureAwait(false);
+            }
+
+            var userCount = await userDatabase.GetUserCountAsync(cancellationToken).ConfigureAwait(false);
+            var serverRolesByUserIds = await serverRoleDatabase.GetServerRolesByUserIdsAsync(cancellationToken).ConfigureAwait(false);
+
+            var pageSize = multitenancySettings.IsMultitenantServer ? 10000 : 300;
+            // The integer division plus one always reads at least one page. That page may be
+            // empty. For example, 600 users with a page size of 300 gives 3 pages, and the last
+            // one is empty.
+            var pageCount = userCount / pageSize + 1;
+            for (var i = 0; i < pageCount; ++i)
+            {
+                var users = await userDatabase.GetUserPageAsync(pageSize, i * pageSize, cancellationToken).ConfigureAwait(false);
+                foreach (var dbUser in users)
+                {
+                    if (serverRolesByUserIds.TryGetValue(dbUser.Id, out var roles))
+                    {
+                        dbUser.ServerRoles = new(roles);
+                    }
+                }
+
+                if (multitenancySettings.IsMultitenantServer)
+                {
+                    var adminUsers = users
+                        .Where(u => u.IsAdministratorByConfigurationFile)
+                        .ToArray();
+
+                    using var _ = PerformanceLogger.DebugLog($"{nameof(UserService)}.{nameof(GetOrCreateUserAsync)}");
+                    await screenshotsDiagnosticsService
+                        .EnableScreenshotsInboxModeForTenantAdminsAsync(adminUsers, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+
+                // delete empty reports which possibly created by the ManicTime Updater. Only once during update
+                if (!globalAppSettings.GetValueOrDefault(SetupSettings.UpdaterReportsDeletedSetting, false))
+                {
+                    // The settings flag is written only after the loop, so every page in this pass
+                    // gets the cleanup.
+                    await DeleteReportsCreatedByManicTimeUpdaterAsync(users, cancellationToken).ConfigureAwait(false);
+                }
+            }
+
+            await globalAppSettings.SetAsync(SetupSettings.UpdaterReportsDeletedSetting, true, cancellationToken).ConfigureAwait(false);
+            // The count is taken before the page loop, and the row for this caller may already
+            // exist by then. So isFirstUser is true only when the count read zero rows, and the
+            // first-user path then skips team assignment and admin promotion.
+            isFirstUser = userCount == 0;
+        }
+
+        if (isFirstUser)
+        {
+            return new(user, JoinedUserAssignmentResult.AlwaysOk);
+        }
+
+        var joinedUserAssignmentResult = JoinedUserAssignmentResult.AlwaysOk;
+        // A user counts as "created" when it has neither a lock time nor an invitation token.
+        // Otherwise it is logged as "restored".
+        var loggedAtStatus = $"User '{user.Username}': {(user.LockedAt == default && user.InvitationToken == default ? "created" : "restored")}";
+
+        TeamSetting? primaryTeamSettings = default;
+
+        // An empty or whitespace setting means no default team is configured, and then team
+        // assignment is skipped entirely.
+        if (!string.IsNullOrWhiteSpace(defaultTeamStep.ValueJson)) //if team is configured, add user to team
+        {
+            primaryTeamSettings = defaultTeamStep.DeserializeValueJson<TeamSetting>();
+            var primaryTeam = await teamDatabase
+                .GetTeamAsync(primaryTeamSettings.PrimaryTeamId, cancellationToken)
+                .ConfigureAwait(false);
+
+            // Secondary teams marked for deletion are dropped before the configured extra teams
+            // are merged in. Ids the user already has are excluded so they are not added twice.
+            user.SecondaryTeams = user.SecondaryTeams.Where(st => !st.IsMarkedForDeletion).ToArray();
+
+            if (primaryTeamSettings.AssignAdditionalTeam && primaryTeamSettings.AdditionalTeamIds.Length > 0)
+            {
+                var additionalTeamsIds = primaryTeamSettings.AdditionalTeamIds.Except(user.SecondaryTeams.Select(st => st.Id)).ToArray();
+                if (additionalTeamsIds.Length > 0)
+                {
+                    var secondaryTeams = await teamDatabase
+                        .GetTeamsAsync(additionalTeamsIds, cancellationToken)
+                        .ConfigureAwait(false);
+                    user.SecondaryTeams = user.SecondaryTeams.Concat(secondaryTeams).ToArray();
+                }
+            }
+
+            // The default primary team is set only when the user has none. An existing primary
+            // team is kept, but the secondary-team changes are still saved.
+            if (user.PrimaryTeam is null)
+            {
+                user.PrimaryTeam = primaryTeam;
+                await userDatabase
+                    .SaveAsync(user, cancellationToken)
+                    .ConfigureAwait(false);
+
+                loggedAtStatus += $" and added to team {primaryTeam.Name}";
+            }
+            else
+            {
+                await userDatabase
+                    .SaveAsync(user, cancellationToken)
+                    .ConfigureAwait(false);
+
+                // Teams are compared by name, not id. A differing team that is not locked
+                // downgrades the result to OnlyIfConfigured.
+                if (user.PrimaryTeam.Name != primaryTeam.Name &&
+                    !primaryTeamSettings.LockUserTeam)
+                {
+                    joinedUserAssignmentResult = JoinedUserAssignmentResult.OnlyIfConfigured;
+                }
+            }
+        }
+
+        // Promotion to administrator happens only while no administrator exists.
+        var anyAdministratorExists = await userDatabase
+            .AnyAdministratorExistsAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        if (anyAdministratorExists)
+        {
+            if (loggedAtStatus != "$")
+            {
+                logger.LogInformation(loggedAtStatus);
+            }
+
+            return new(user, joinedUserAssignmentResult);
+        }
+
+        // The setup option compares the raw JSON text to "True" exactly.
+        if (makeAdminStep.ValueJson == "True")
+        {
+            await screenshotsDiagnosticsService
+                .EnableScreenshotsInboxModeForTenantAdminsAsync([user], cancellationToken)
+                .ConfigureAwait(false);
+
+            await globalAppSettings
+                .SetAsync(SetupSettings.IsAnyAdministratorPromotedFromSetup, true, cancellationToken)
+                .ConfigureAwait(false);
+
+            user.IsAdministratorByConfigurationFile = true;
+            loggedAtStatus += " as Administrator";
+            await userDatabase
+                .SaveAsync(user, cancellationToken)
+                .ConfigureAwait(false);
+
+            if (loggedAtStatus != "$")
+            {
+                logger.LogInformation(loggedAtStatus);
+            }
+
+            return new(user, joinedUserAssignmentResult);
+        }
+
+        // Once any user has been promoted through setup, later joiners are not promoted
+        // automatically.
+        if (globalAppSettings.GetValueOrDefault(SetupSettings.IsAnyAdministratorPromotedFromSetup, false))
+        {
+            if (loggedAtStatus != "$")
+            {
+                logger.LogInformation(loggedAtStatus);
+            }
+
+            return new(user, joinedUserAssignmentResult);
+        }
+
+        // A locked user is never promoted automatically. The flag is written before the save.
+        if (user.LockedAt == default)
+        {
+            await globalAppSettings
+                .SetAsync(SetupSettings.IsAnyAdministratorPromotedFromSetup, true, cancellationToken)
+                .ConfigureAwait(false);
+
+            await screenshotsDiagnosticsService
+                .EnableScreenshotsInboxModeForTenantAdminsAsync([user], cancellationToken)
+                .ConfigureAwait(false);
+
+            user.IsAdministratorByConfigurationFile = true;
+            loggedAtStatus += " as Administrator";
+            await userDatabase
+                .SaveAsync(user, cancellationToken)
+                .ConfigureAwait(false);
+        }
+
+        logger.LogInformation(loggedAtStatus);
+
+        return new(user, joinedUserAssignmentResult);
+    }
+
+    public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+    {
+        var user = await userDatabase
+            .GetUserAsync(userSource, cancellationToken).ConfigureAwait(false)
+            ?? await userDatabase
+                .GetOrCreateAsync(userSource, cancellationToken).ConfigureAwait(false);
+
+        return user;
+    }
+
+    public async Task<ServerUser> CreateUserAsync(
+        IUserSource manicTimeUser,
+        CancellationToken cancellationToken)
+    {
+        return (await userDatabase.GetOrCreateAsync(manicTimeUser, cancellationToken).ConfigureAwait(false))!;
+    }
+
+    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    {
+        var dbUser = await userDatabase
+            .GetUserAsync(user, cancellationToken)
+            .ConfigureAwait(false);
+
+        await userDatabase
+            .UnlockUserAsync(dbUser.Id, cancellationToken)
+            .ConfigureAwait(false);
+
+        // The user is read again so the caller gets the state after the unlock, not the stale
+        // dbUser.
+        return await userDatabase
+            .GetUserAsync(user, cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    {
+        var dbUser = await userDatabase
+            .GetUserAsync(user, cancellationToken)
+            .ConfigureAwait(false);
+
+        // The lock time comes from the injected TimeProvider, which keeps it testable. The token
+        // is deleted after the save, so the user's existing token stops working.
+        dbUser.LockedAt = timeProvider.GetUtcNow().UtcDateTime;
+        await userDatabase
+            .SaveAsync(dbUser, cancellationToken)
+            .ConfigureAwait(false);
+        await tokenGenerator
+            .DeleteTokenAsync(dbUser.Id, cancellationToken)
+            .ConfigureAwait(false);
+
+        return await userDatabase
+            .GetUserAsync(user, cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    public async Task<ServerUser> SetPrimaryTeamAsync(
+        int userId,
+        int? primaryTeamId,
+        CancellationToken cancellationToken = default)
+    {
+        var user = await userDatabase.GetUserAsync(userId, cancellationToken).ConfigureAwait(false);
+        // A null id clears the primary team instead of assigning one.
+        if (primaryTeamId.HasValue)
+        {
+            user.PrimaryTeam = await teamDatabase
+                .GetTeamAsync(primaryTeamId.Value, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        else
+        {
+            user.PrimaryTeam = null;
+        }
+
+        await userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
+        return await userDatabase.GetUserAsync(userId, cancellationToken).ConfigureAwait(false);
+    }
+}
