@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.EhGenerics;
 using Oblatix.ManicTime.Shared.GenericExtensions;
 
 using Microsoft.AspNetCore.DataProtection.Repositories;
@@ -80,9 +79,10 @@ class FileXmlRepository:IXmlRepository
             throw new ArgumentNullException(nameof(element));
 
 
-        // Every character of the name must fall between 161 and 258 inclusive; an empty name, or
-        // one containing ASCII, is rejected before any file is touched.
-        if(String.IsNullOrEmpty(friendlyName)||!friendlyName.All(x=>x.Between((char)161, (char)258)))
+        // Only ASCII letters, digits and '-' may form the name (the key manager's names are
+        // "key-<guid>"); an empty name, or one with any other character, is rejected before any
+        // file is touched.
+        if(String.IsNullOrEmpty(friendlyName)||!friendlyName.All(x=>x.Between('0', '9')||x.Between('a', 'z')||x.Between('A', 'Z')||x=='-'))
             throw new InvalidOperationException($"Provided friendlyName '{friendlyName}' is not valid.");
 
 

@@ -28,7 +28,7 @@ internal class LicenseService(GlobalAppSettings globalAppSettings, LicenseDataSe
             return LicenseInfo.WithoutKeyCompatibleWithServerVersion;
 
         // Podrobnosti licence pro zákazníka
-        var licenseDetails = this.licenseDataService.GetUsedLicenseIdentifier(licenseKey.CustomerName, licenseKey.CustomerEmail);
+        var licenseDetails = this.licenseDataService.GetLicenseInfo(licenseKey.CustomerName, licenseKey.CustomerEmail);
         // A parsed key whose customer has no license details yields no license info at all.
         if (licenseDetails is null)
             return null;
@@ -36,6 +36,17 @@ internal class LicenseService(GlobalAppSettings globalAppSettings, LicenseDataSe
         // The returned info keeps the parsed key together with the details looked up for that
         // customer.
         return new LicenseInfo(licenseKey, licenseDetails);
+    }
+
+    /// <summary>
+    /// The options of the stored licence while it has not expired; a trial has no user maximum.
+    /// </summary>
+    public LicenseOptionsMessage? TryReadLastKnownLicenseOptionsMessage()
+    {
+        var license = GetLicense();
+        return license == null || license.Status.IsExpired
+            ? null
+            : new LicenseOptionsMessage(new LicenseOptions(license.TrialLicenseKeyData.SeatCount));
     }
 
     private readonly GlobalAppSettings globalAppSettings = globalAppSettings;

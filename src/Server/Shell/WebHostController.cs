@@ -124,6 +124,7 @@ public class WebHostController
             _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments, _runtimeContext)
                 .Configure();
             _webHost = _serviceProvider.GetRequiredService<IWebHost>();
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
             _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
             return start && _webHost.Start() ? _webHost.Url : null;
         }
@@ -137,6 +138,15 @@ public class WebHostController
                 ApplicationLog.WriteInfo(@"Minimum activity date: {0}", minActivityDate.Value.ToString(@"yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
         }
+    }
+
+    /// <summary>
+    /// Starts the server as the Windows service does.
+    /// </summary>
+    public void Start(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        Initialize<Startup>(new ServerStartupArguments(Environment.GetCommandLineArgs()), Array.Empty<Assembly>(), start: true);
     }
 
     public void Shutdown()

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Oblatix.ManicTime.Shared.Ipc;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http.RateLimiting;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.Routing;
 using RequiresUnreferencedCodeAttribute = System.Diagnostics.CodeAnalysis.RequiresUnreferencedCodeAttribute;

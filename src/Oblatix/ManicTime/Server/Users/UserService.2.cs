@@ -32,6 +32,16 @@ public partial class UserService : IUserService
         await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Removes the user's custom work times, its timelines and every reference the database holds.
+    /// </summary>
+    private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
+    {
+        await RemoveCustomWorkTimesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await _userDatabase.RemoveAllReferencesToUserAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+    }
+
     private async Task RemoveCustomWorkTimesAsync(int userId, CancellationToken cancellationToken)
     {
         var auth = _globalAppSettings.GetSnapshot();

@@ -51,7 +51,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             var resetTokenSettings = _globalAppSettings.GetSnapshot();
             string idleUserDeleteSettings = resetTokenSettings.AuthenticationType();
-            bool isUserLimitReached = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+            bool isUserLimitReached = !await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
             var usersOperationBuilder = new UsersAllowedOperationsBuilder(
                 new UserAllowedOperationsBuilder(idleUserDeleteSettings, currentUserId, isUserLimitReached));
             return users.ToDictionary(a => a.UserId, usersOperationBuilder.Build);

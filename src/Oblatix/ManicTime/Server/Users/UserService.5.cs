@@ -38,13 +38,5 @@ namespace Oblatix.ManicTime.Server.Users
 			var saveResult = await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
 			return saveResult;
 		}
-
-		public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken = default)
-		{
-			using var task = Profiler.Task("UserService.RemoveAllDeletedUserReferences", null);
-			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, cancellationToken).ConfigureAwait(false);
-			foreach (var user in users.Where(a => a.Deleted))
-				await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
-		}
 	}
 }

@@ -2,13 +2,9 @@ using System.Security.Cryptography;
 using System.Text;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Configuration;
-using Oblatix.ManicTime.Shared.Exceptions;
-using Oblatix.ManicTime.Shared.Infrastructure;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.WindowsUsers;
 
 namespace Oblatix.ManicTime.Server.Users;
 

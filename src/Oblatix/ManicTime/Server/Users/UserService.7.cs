@@ -93,7 +93,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             using (Profiler.Task(nameof(UserService) + "." + nameof(SetPrimaryTeamAsync)))
             {
-                var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken)
+                var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
                     .ConfigureAwait(false);
 
                 var user = users.SingleOrDefault();

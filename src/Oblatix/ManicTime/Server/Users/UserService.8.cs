@@ -13,7 +13,7 @@ public partial class UserService : IUserService {
 
     // Sequential on purpose: every iteration awaits a directory lookup and a possible save.
     foreach (var user in users) {
-      await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+      await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
     }
   }
 

@@ -7,13 +7,11 @@ using System.Security.Principal;
 using Categories;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.Mail;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Routing;
 using Oblatix.ManicTime.Server.Notifications;
-using Oblatix.ManicTime.Server.Reports.ProductivityAndCategories.Compute;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -22,14 +20,11 @@ using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administ
 using Oblatix.ManicTime.Server.UiLoginLogging;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Log;
 using Microsoft.AspNetCore.Hosting;
-using Oblatix.ManicTime.Shared.Densities;
-using Oblatix.ManicTime.Shared.Dto.Notifications;
-using Oblatix.ManicTime.Shared.Dto.Timelines;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Server.Screenshots;
-using Oblatix.ManicTime.Shared.Files;
 using Oblatix.ManicTime.Shared.Settings;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Teams;
@@ -40,10 +35,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
-using Oblatix.ManicTime.Shared.Licensing;
 using Oblatix.ManicTime.Shared.Multitenancy.Users;
-using Oblatix.ManicTime.Shared.Polyfilling.Extensions;
 using System.Security.Claims;
+using Newtonsoft.Json;
 
 public partial class UserService(
     IUserDatabase userDatabase,
@@ -69,23 +63,16 @@ public partial class UserService(
 {
     public bool CanEditUsers => true;
     /// <summary>
-    /// The lock keyed by value is created here, but no method in this class takes it.
+    /// The lock keyed by user type and key that GetOrCreateUserAsync takes.
     /// </summary>
     private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
     private readonly LicenseService _licenseReader = serviceProvider.GetRequiredService<LicenseService>();
-
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-    {
-        // The user is loaded before deletion, so a missing id is handled by GetUserAsync rather
-        // than by DeleteAsync.
-        var user = await userDatabase
-            .GetUserAsync(userId, cancellationToken)
-            .ConfigureAwait(false);
-
-        await userDatabase
-            .DeleteAsync(user.Id, cancellationToken)
-            .ConfigureAwait(false);
-    }
+    private readonly IUserDatabase _userDatabase = userDatabase;
+    private readonly GlobalAppSettings _globalAppSettings = globalAppSettings;
+    private readonly ITimelineService _timelineService = timelineService;
+    private readonly PasswordHasher _passwordHasher = passwordHasher;
+    private readonly IWindowsUserFinder _windowsUserFinder = windowsUserFinder;
+    private readonly TimeProvider _timeProvider = timeProvider;
 
     public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
     {
@@ -130,7 +117,7 @@ public partial class UserService(
             System.Security.Principal.SecurityIdentifier sid;
             try
             {
-                sid = new(user.UserSource.Username);
+                sid = new(user.Username);
             }
             catch (ArgumentException)
             {
@@ -138,19 +125,19 @@ public partial class UserService(
             }
 
             var adUser = await windowsUserFinder
-                .GetUserAsync(sid, cancellationToken)
+                .GetUserDetailsAsync(sid.Value, cancellationToken)
                 .ConfigureAwait(false);
             if (adUser is null)
             {
                 continue;
             }
 
-            var newName = adUser.DisplayName;
+            var newName = adUser.Name;
             var newEmail = adUser.Email;
             // A null directory value never overwrites a stored name or e-mail, and a row is only
             // saved when something actually changed.
-            var nameChanged = newName is not null && newName != user.UserSource.Name;
-            var emailChanged = newEmail is not null && newEmail != user.UserSource.Email;
+            var nameChanged = newName is not null && newName != user.DisplayName;
+            var emailChanged = newEmail is not null && newEmail != user.Email;
 
             if (!nameChanged && !emailChanged)
             {
@@ -159,12 +146,12 @@ public partial class UserService(
 
             if (nameChanged)
             {
-                user.UserSource.Name = newName;
+                user.DisplayName = newName;
             }
 
             if (emailChanged)
             {
-                user.UserSource.Email = newEmail;
+                user.Email = newEmail;
             }
 
             await userDatabase
@@ -187,7 +174,7 @@ public partial class UserService(
         {
             try
             {
-                var sid = new System.Security.Principal.SecurityIdentifier(user.UserSource.Username);
+                var sid = new System.Security.Principal.SecurityIdentifier(user.Username);
                 usersWithSid.Add((user, sid.Value));
             }
             catch (ArgumentException)
@@ -202,8 +189,8 @@ public partial class UserService(
 
         foreach (var group in duplicateGroups)
         {
-            var staleUsers = group.Where(u => u.User.IsDeleted == true).ToList();
-            var activeUsers = group.Where(u => u.User.IsDeleted != true).ToList();
+            var staleUsers = group.Where(u => u.User.Deleted).ToList();
+            var activeUsers = group.Where(u => !u.User.Deleted).ToList();
 
             // References on each stale row move to the first active row of the group. A group that
             // only has deleted rows is left untouched here and is handled by the recreate pass at
@@ -213,7 +200,7 @@ public partial class UserService(
                 if (activeUsers.Count > 0)
                 {
                     await userDatabase
-                        .RemoveAllReferencesToUserWithoutDeletingAppSettingsAsync(staleUser.Id, activeUsers[0].User.Id, cancellationToken)
+                        .RemoveAllReferencesToUserWithoutDeletingAppSettingsAsync(staleUser.UserId, activeUsers[0].User.UserId, cancellationToken)
                         .ConfigureAwait(false);
                 }
             }
@@ -225,11 +212,11 @@ public partial class UserService(
             .ConfigureAwait(false);
         adUsers = users
             .Where(u => u.IsAdUser)
-            .Where(u => u.IsDeleted != true)
+            .Where(u => !u.Deleted)
             .ToList();
 
         // Update display names
-        var usernameGroups = adUsers.GroupBy(u => u.UserSource.Username);
+        var usernameGroups = adUsers.GroupBy(u => u.Username);
         var updatedUsers = new HashSet<ServerUser>();
         foreach (var group in usernameGroups)
         {
@@ -241,11 +228,11 @@ public partial class UserService(
             catch (ArgumentException) { continue; }
 
             var adUser = await windowsUserFinder
-                .GetUserAsync(sid, cancellationToken)
+                .GetUserDetailsAsync(sid.Value, cancellationToken)
                 .ConfigureAwait(false);
 
             // When the directory has no entry, the username itself becomes the display name.
-            var adName = adUser?.DisplayName ?? group.Key;
+            var adName = adUser?.Name ?? group.Key;
             var isDuplicateName = group.Count() > 1;
 
             foreach (var user in group)
@@ -253,12 +240,12 @@ public partial class UserService(
                 // Active rows that share a username get the username appended to their name so
                 // they can be told apart, for example "Ann Lee (S-1-5-...)".
                 var desiredName = isDuplicateName
-                    ? $"{adName} ({user.UserSource.Username})"
+                    ? $"{adName} ({user.Username})"
                     : adName;
 
-                if (user.UserSource.Name != desiredName)
+                if (user.DisplayName != desiredName)
                 {
-                    user.UserSource.Name = desiredName;
+                    user.DisplayName = desiredName;
                     updatedUsers.Add(user);
                 }
             }
@@ -291,10 +278,10 @@ public partial class UserService(
             .ReadUncachedUsersAsync(cancellationToken)
             .ConfigureAwait(false);
         var deletedAdUsers = freshUsers
-            .Where(u => u.IsAdUser && u.IsDeleted == true)
+            .Where(u => u.IsAdUser && u.Deleted)
             .ToList();
         var activeAdUsersSet = freshUsers
-            .Where(u => u.IsAdUser && u.IsDeleted != true)
+            .Where(u => u.IsAdUser && !u.Deleted)
             .ToList();
 
         foreach (var deletedUser in deletedAdUsers)
@@ -302,7 +289,7 @@ public partial class UserService(
             System.Security.Principal.SecurityIdentifier sid;
             try
             {
-                sid = new(deletedUser.UserSource.Username);
+                sid = new(deletedUser.Username);
             }
             catch (ArgumentException) { continue; }
 
@@ -312,7 +299,7 @@ public partial class UserService(
             // format or case.
             var hasActive = activeAdUsersSet.Any(u =>
             {
-                try { return new System.Security.Principal.SecurityIdentifier(u.UserSource.Username).Value == sidStr; }
+                try { return new System.Security.Principal.SecurityIdentifier(u.Username).Value == sidStr; }
                 catch (ArgumentException) { return false; }
             });
 
@@ -322,29 +309,29 @@ public partial class UserService(
             }
 
             var adUser = await windowsUserFinder
-                .GetUserAsync(sid, cancellationToken)
+                .GetUserDetailsAsync(sid.Value, cancellationToken)
                 .ConfigureAwait(false);
             if (adUser is null)
             {
                 continue;
             }
 
-            var newName = adUser.DisplayName;
+            var newName = adUser.Name;
             // If an active row already uses the directory name, the username is appended to the
             // new name so the two rows don't share one.
             if (freshUsers.Any(u =>
-                    u.UserSource.Name == newName &&
-                    (u.IsDeleted != true)))
+                    u.DisplayName == newName &&
+                    (!u.Deleted)))
             {
-                newName = $"{newName} ({deletedUser.UserSource.Username})";
+                newName = $"{newName} ({deletedUser.Username})";
             }
 
             await userDatabase
                 .CreateAsync(new UserSourceDto
                 {
-                    Username = deletedUser.UserSource.Username,
+                    Username = deletedUser.Username,
                     Name = newName,
-                    Email = adUser.Email ?? deletedUser.UserSource.Email ?? "automatic@data.storage",
+                    Email = adUser.Email ?? deletedUser.Email ?? "automatic@data.storage",
                     IsAutomaticLogon = deletedUser.IsAutomaticLogon,
                     IsAdUser = true,
                 }, cancellationToken)
@@ -352,25 +339,13 @@ public partial class UserService(
         }
     }
 
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(
-        IEnumerable<IUserSource> userSources,
-        CancellationToken cancellationToken)
-    {
-        var results = new ConcurrentBag<ServerUser>();
-        // With maxConcurrency set to 1 the sources are processed one after another. The result
-        // order follows the ConcurrentBag, not the input order.
-        await userSources
-            .Select(us => (Func<Task>)(async () => results.Add(
-                (await GetOrCreateUserAsync(us, cancellationToken).ConfigureAwait(false)).User)))
-            .RunAsTasksInParallelAsync(cancellationToken, maxConcurrency: 1)
-            .ConfigureAwait(false);
-        return results.ToArray();
-    }
-
     public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(
         IUserSource userSource,
         CancellationToken cancellationToken)
     {
+        // Locks per user type and key so that concurrent first requests for the same user cannot
+        // both miss the lookup and create duplicates.
+        using var lockResult = await _getOrCreateUserLock.LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken).ConfigureAwait(false);
         var defaultTeamStep = await globalAppSettings.GetAsync(
                 SetupSettings.AssignJoinedUsersToDefaultTeamSetting,
                 cancellationToken)
@@ -385,9 +360,18 @@ public partial class UserService(
             .TryGetUserAsync(actualUserSource, cancellationToken)
             .ConfigureAwait(false);
 
+        // check if username has changed
+        if (user is not null && user.Username != (userSource.Username ?? ""))
+        {
+            user = await userDatabase
+                .SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey), cancellationToken)
+                .ConfigureAwait(false);
+        }
+
         // If username is a valid SID and no user found by SID, check for
-        // deleted records with a preserved username (unique index works here).
-        if (user is null)
+        // deleted records with a preserved username (unique index works here). SIDs exist on
+        // Windows only.
+        if (user is null && OperatingSystem.IsWindows())
         {
             string? existingUsername = null;
             try
@@ -399,12 +383,12 @@ public partial class UserService(
                 // The match compares the normalized SID string without regard to case. This lets a
                 // soft-deleted row be revived instead of a duplicate row being inserted.
                 var usernameMatch = uncached.FirstOrDefault(u =>
-                    u.IsDeleted == true &&
-                    u.UserSource.Username.Equals(existingUsername, StringComparison.OrdinalIgnoreCase));
+                    u.Deleted &&
+                    u.Username.Equals(existingUsername, StringComparison.OrdinalIgnoreCase));
                 if (usernameMatch is not null)
                 {
                     user = usernameMatch;
-                    if (usernameMatch.IsDeleted == true)
+                    if (usernameMatch.Deleted)
                     {
                         await userDatabase
                             .UpsertFreshUserRecordAsync(usernameMatch, actualUserSource, cancellationToken)
@@ -417,6 +401,17 @@ public partial class UserService(
                 // Not a SID, skip
             }
         }
+
+        // Exact type match, so subclasses are not caught here; these users are never
+        // auto-created.
+        if (user is null && userSource.GetType() == typeof(ManicTimeUser))
+        {
+            throw new UserNotFoundException();
+        }
+
+        // Checked before creating, so the new user is not yet counted: with a maximum of 5 and 5
+        // active users, the new user is stored archived.
+        var archiveNewUser = user is null && !await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 
         try
         {
@@ -438,12 +433,12 @@ public partial class UserService(
                 .ReadUncachedUsersAsync(cancellationToken)
                 .ConfigureAwait(false);
             var conflicting = uncached.FirstOrDefault(u =>
-                string.Equals(u.UserSource.Username, actualUserSource.Username, StringComparison.OrdinalIgnoreCase) ||
-                u.UserSource.UserSourceGuid == actualUserSource.UserSourceGuid);
+                string.Equals(u.Username, actualUserSource.Username, StringComparison.OrdinalIgnoreCase) ||
+                u.UserSourceGuid == actualUserSource.UserSourceGuid);
 
             if (conflicting is not null)
             {
-                if (conflicting.IsDeleted == true)
+                if (conflicting.Deleted)
                 {
                     await userDatabase
                         .UpsertFreshUserRecordAsync(conflicting, actualUserSource, cancellationToken)
@@ -457,6 +452,11 @@ public partial class UserService(
             {
                 throw;
             }
+        }
+
+        if (archiveNewUser)
+        {
+            user = await userDatabase.SaveAsync(user.Archive(), cancellationToken).ConfigureAwait(false);
         }
 
         bool isFirstUser;
@@ -486,7 +486,7 @@ public partial class UserService(
             var userCount = await userDatabase.GetUserCountAsync(cancellationToken).ConfigureAwait(false);
             var serverRolesByUserIds = await serverRoleDatabase.GetServerRolesByUserIdsAsync(cancellationToken).ConfigureAwait(false);
 
-            var pageSize = multitenancySettings.IsMultitenantServer ? 10000 : 300;
+            var pageSize = multitenancySettings.Enabled ? 10000 : 300;
             // The integer division plus one always reads at least one page. That page may be
             // empty. For example, 600 users with a page size of 300 gives 3 pages, and the last
             // one is empty.
@@ -496,13 +496,13 @@ public partial class UserService(
                 var users = await userDatabase.GetUserPageAsync(pageSize, i * pageSize, cancellationToken).ConfigureAwait(false);
                 foreach (var dbUser in users)
                 {
-                    if (serverRolesByUserIds.TryGetValue(dbUser.Id, out var roles))
+                    if (serverRolesByUserIds.TryGetValue(dbUser.UserId, out var roles))
                     {
                         dbUser.ServerRoles = new(roles);
                     }
                 }
 
-                if (multitenancySettings.IsMultitenantServer)
+                if (multitenancySettings.Enabled)
                 {
                     var adminUsers = users
                         .Where(u => u.IsAdministratorByConfigurationFile)
@@ -569,9 +569,9 @@ public partial class UserService(
 
             // The default primary team is set only when the user has none. An existing primary
             // team is kept, but the secondary-team changes are still saved.
-            if (user.PrimaryTeam is null)
+            if (user.PrimaryTeamId is null)
             {
-                user.PrimaryTeam = primaryTeam;
+                user.PrimaryTeamId = primaryTeam.Id;
                 await userDatabase
                     .SaveAsync(user, cancellationToken)
                     .ConfigureAwait(false);
@@ -586,7 +586,7 @@ public partial class UserService(
 
                 // Teams are compared by name, not id. A differing team that is not locked
                 // downgrades the result to OnlyIfConfigured.
-                if (user.PrimaryTeam.Name != primaryTeam.Name &&
+                if ((await teamDatabase.GetTeamAsync(user.PrimaryTeamId.Value, cancellationToken).ConfigureAwait(false)).Name != primaryTeam.Name &&
                     !primaryTeamSettings.LockUserTeam)
                 {
                     joinedUserAssignmentResult = JoinedUserAssignmentResult.OnlyIfConfigured;
@@ -669,16 +669,6 @@ public partial class UserService(
         return new(user, joinedUserAssignmentResult);
     }
 
-    public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        var user = await userDatabase
-            .GetUserAsync(userSource, cancellationToken).ConfigureAwait(false)
-            ?? await userDatabase
-                .GetOrCreateAsync(userSource, cancellationToken).ConfigureAwait(false);
-
-        return user;
-    }
-
     public async Task<ServerUser> CreateUserAsync(
         IUserSource manicTimeUser,
         CancellationToken cancellationToken)
@@ -686,63 +676,14 @@ public partial class UserService(
         return (await userDatabase.GetOrCreateAsync(manicTimeUser, cancellationToken).ConfigureAwait(false))!;
     }
 
-    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    /// <summary>
+    /// Deletes the empty reports that the updater created for these users.
+    /// </summary>
+    private async Task DeleteReportsCreatedByManicTimeUpdaterAsync(ServerUser[] users, CancellationToken cancellationToken)
     {
-        var dbUser = await userDatabase
-            .GetUserAsync(user, cancellationToken)
+        await serviceProvider.GetRequiredService<SqliteStore>()
+            .ExecuteAsync("DELETE FROM reports WHERE created_by = $0 AND content = '' AND user_id IN (SELECT value FROM json_each($1))",
+                "Updater", JsonConvert.SerializeObject(users.Select(u => u.UserId)))
             .ConfigureAwait(false);
-
-        await userDatabase
-            .UnlockUserAsync(dbUser.Id, cancellationToken)
-            .ConfigureAwait(false);
-
-        // The user is read again so the caller gets the state after the unlock, not the stale
-        // dbUser.
-        return await userDatabase
-            .GetUserAsync(user, cancellationToken)
-            .ConfigureAwait(false);
-    }
-
-    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        var dbUser = await userDatabase
-            .GetUserAsync(user, cancellationToken)
-            .ConfigureAwait(false);
-
-        // The lock time comes from the injected TimeProvider, which keeps it testable. The token
-        // is deleted after the save, so the user's existing token stops working.
-        dbUser.LockedAt = timeProvider.GetUtcNow().UtcDateTime;
-        await userDatabase
-            .SaveAsync(dbUser, cancellationToken)
-            .ConfigureAwait(false);
-        await tokenGenerator
-            .DeleteTokenAsync(dbUser.Id, cancellationToken)
-            .ConfigureAwait(false);
-
-        return await userDatabase
-            .GetUserAsync(user, cancellationToken)
-            .ConfigureAwait(false);
-    }
-
-    public async Task<ServerUser> SetPrimaryTeamAsync(
-        int userId,
-        int? primaryTeamId,
-        CancellationToken cancellationToken = default)
-    {
-        var user = await userDatabase.GetUserAsync(userId, cancellationToken).ConfigureAwait(false);
-        // A null id clears the primary team instead of assigning one.
-        if (primaryTeamId.HasValue)
-        {
-            user.PrimaryTeam = await teamDatabase
-                .GetTeamAsync(primaryTeamId.Value, cancellationToken)
-                .ConfigureAwait(false);
-        }
-        else
-        {
-            user.PrimaryTeam = null;
-        }
-
-        await userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-        return await userDatabase.GetUserAsync(userId, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -8,7 +8,7 @@ public static class UserServiceExtensions {
   /// </summary>
   public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService,
       ServerUser user, int currentUserId, CancellationToken cancellationToken = default) {
-    var returnValue = await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId,
+    var returnValue = await userService.GetUserOperationsOfExistingUsersAsync(new[] { user }, currentUserId,
         cancellationToken).ConfigureAwait(false);
 
     return returnValue.Single().Value;

@@ -25,6 +25,18 @@ public class WindowsUser : IUserSource {
 
   public string Username { get; }
 
+  /// <summary>
+  /// Null when no way to fetch details was supplied; the lookup is cancelled after the timeout.
+  /// </summary>
+  public async Task<UserDetails?> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken) {
+    if (_getUserDetailsBySidAsync == null) {
+      return null;
+    }
+    using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+    timeoutSource.CancelAfter(timeout);
+    return await _getUserDetailsBySidAsync(UserKey, timeoutSource.Token).ConfigureAwait(false);
+  }
+
   public static WindowsUser Create(WindowsIdentity windowsIdentity,
       Func<string, CancellationToken, Task<UserDetails>> getUserDetailsBySidAsync = null) {
     if (windowsIdentity == null) {

@@ -62,7 +62,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
             licenseKey = licenseKey?.Trim();
             try
             {
-                var verifyLicenseKeyResult = _licenseDataProvider.VerifyKey(licenseName, licenseKey);
+                var verifyLicenseKeyResult = _licenseDataProvider.GetLicenseInfo(licenseName, licenseKey);
                 if (verifyLicenseKeyResult == null)
                 {
                     return LicenseCheckResult.InvalidLicenseKey;

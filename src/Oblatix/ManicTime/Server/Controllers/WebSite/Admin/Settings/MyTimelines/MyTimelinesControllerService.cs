@@ -42,12 +42,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
             }
 
             var serverTagTimeline = await _serverTagTimelineService
-                .GetServerTagTimelineAsync(sourceTimeline.OwnerId, cancellationToken)
+                .GetServerTagTimelineAsync(sourceTimeline.UserId, cancellationToken)
                 .ConfigureAwait(false);
             if (serverTagTimeline == null)
             {
                 throw new OperationValidationException(
-                    $"Server tag timeline for user {sourceTimeline.OwnerId} not found!");
+                    $"Server tag timeline for user {sourceTimeline.UserId} not found!");
             }
 
             if (serverTagTimeline.TimelineKey == sourceTimeline.TimelineKey)

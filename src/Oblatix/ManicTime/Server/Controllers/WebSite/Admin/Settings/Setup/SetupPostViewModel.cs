@@ -1,12 +1,7 @@
-using Oblatix.ManicTime.Server.App;
-using Oblatix.ManicTime.Server.App.Configs.Storage;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Diagnostics.Clients;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Http;
-using Oblatix.ManicTime.Shared.Reports.Presenting.Computing;
-using Oblatix.ManicTime.Shared.Timelines.Ranges;
 using Oblatix.ManicTime.Shared.Security;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;

@@ -21,7 +21,7 @@ internal static class Base32Decoder
             return null;
         }
         byte[] result = new byte[input.Length];
-        for (int i = 0; i < result.Length; i += 2)
+        for (int i = 0; i < result.Length; i++)
         {
             result[i] = Base32Decoder.DecodeChar(input[i]);
         }

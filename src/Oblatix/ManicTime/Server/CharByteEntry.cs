@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server;
+
+public readonly record struct CharByteEntry<TChar, TByte>(TChar Char, TByte Value);

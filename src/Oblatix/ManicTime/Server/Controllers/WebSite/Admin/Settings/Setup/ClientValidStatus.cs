@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup;
+
+public enum ClientValidStatus
+{
+    Invalid,
+    Valid,
+    ValidLocked
+}
