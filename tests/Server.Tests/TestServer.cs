@@ -21,8 +21,11 @@ public sealed class TestServer : IDisposable
     public string Folder { get; }
     public JObject Settings { get; }
     public WebHostController Controller { get; private set; } = null!;
-    public string Url { get; private set; } = null!;
+    public string Url => (string)Settings["Url"]!;
+    public string? StartedUrl { get; private set; }
     public StringWriter ConsoleOutput { get; } = new();
+    private bool _stopped;
+    private bool _restarted;
 
     public TestServer(Action<JObject>? configure = null, string? folder = null, bool start = true)
     {
@@ -36,6 +39,7 @@ public sealed class TestServer : IDisposable
         Settings["DataDir"] = Path.Combine(Folder, "data");
         Settings["LogsDir"] = Path.Combine(Folder, "logs");
         configure?.Invoke(Settings);
+        Create();
         if (start)
         {
             Start();
@@ -49,17 +53,39 @@ public sealed class TestServer : IDisposable
 
     public T Get<T>() where T : notnull => (T)Services.GetService(typeof(T))!;
 
-    public void Start()
+    private void Create()
     {
         AppSettings = new GlobalAppSettings(Settings);
         var writer = new FileLoggerWriter(Path.Combine(Folder, "logs"));
         ApplicationLog.Writer = writer;
         Controller = new WebHostController(AppSettings, writer, () => TimeSpan.Zero, new ServerRuntimeContext());
+    }
+
+    public string Log() => File.ReadAllText(Path.Combine(Folder, "logs", "server.log"));
+
+    /// <summary>
+    /// The same server again, on the same folder, as after a restart.
+    /// </summary>
+    public TestServer Restart()
+    {
+        Stop();
+        _restarted = true;
+        return new TestServer(s =>
+        {
+            foreach (var property in Settings.Properties().Where(p => p.Name != "Url"))
+            {
+                s[property.Name] = property.Value.DeepClone();
+            }
+        }, Folder);
+    }
+
+    public void Start()
+    {
         var console = Console.Out;
         Console.SetOut(ConsoleOutput);
         try
         {
-            Url = Controller.Initialize<Startup>(new ServerStartupArguments([]), [], start: true)!;
+            StartedUrl = Controller.Initialize<Startup>(new ServerStartupArguments([]), [], start: true)!;
         }
         finally
         {
@@ -69,6 +95,11 @@ public sealed class TestServer : IDisposable
 
     public void Stop()
     {
+        if (_stopped)
+        {
+            return;
+        }
+        _stopped = true;
         var console = Console.Out;
         Console.SetOut(ConsoleOutput);
         try
@@ -98,6 +129,9 @@ public sealed class TestServer : IDisposable
     public void Dispose()
     {
         Stop();
-        Directory.Delete(Folder, true);
+        if (!_restarted)
+        {
+            Directory.Delete(Folder, true);
+        }
     }
 }
