@@ -22,11 +22,12 @@ public interface IGlobalAppSettingsUpdater : IDisposable
 internal class GlobalAppSettingsSnapshot(JObject values) : IGlobalAppSettingsSnapshot
 {
     /// <summary>
-    /// "CurrentDate" is always today's date by the clock; no stored value can move it.
+    /// A key names a top-level setting, or else a path into nested ones ("A.B"). "CurrentDate" is
+    /// always today's date by the clock; no stored value can move it.
     /// </summary>
     public JToken? GetToken(string key) => key == "CurrentDate"
         ? new JValue(DateTime.Today.ToString("yyyy-MM-dd"))
-        : values.SelectToken(key);
+        : values.TryGetValue(key, out var value) ? value : values.SelectToken(key);
 
     public T Get<T>(string key)
     {
