@@ -97,6 +97,16 @@ public class LicenseTests
     }
 
     [Fact]
+    public async Task CurrentDateIsTheClocksDateWhateverIsStored()
+    {
+        using var server = new TestServer(s => s["CurrentDate"] = "2000-01-01");
+
+        await server.AppSettings.SetAsync("CurrentDate", "2001-01-01", CancellationToken.None);
+
+        Assert.Equal(DateOnly.FromDateTime(DateTime.Today), server.AppSettings.GetSnapshot().Get<DateOnly>("CurrentDate"));
+    }
+
+    [Fact]
     public void Base32DecoderDecodesEveryCharacter()
     {
         Assert.Equal(new byte[] { 0, 10, 35 }, Base32Decoder.Decode("0az"));
