@@ -57,9 +57,10 @@ public class LicenseTests
     public async Task LicenceEndpointsNeedTheUserViewOperation()
     {
         using var server = new TestServer();
-        await server.Client().GetAsync("ui-api/license");
+        (await server.Client().PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
         var user = server.Client("someone");
 
+        Assert.Equal("trial", (string?)(await GetLicenseAsync(server.Client()))!["licenseType"]);
         Assert.Equal(HttpStatusCode.NoContent, (await user.GetAsync("ui-api/license")).StatusCode);
         Assert.Null((string?)JObject.Parse(await user.GetStringAsync("ui-api/license/check?licenseName=A&licenseKey=B"))["errorMessage"]);
         Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).StatusCode);

@@ -16,25 +16,29 @@ public class SettingsTests
         var client = server.Client();
 
         (await client.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=true&path=/tmp/shots&isPathDefault=false&daysLimitValue=30", null)).EnsureSuccessStatusCode();
-        Assert.Equal(JObject.Parse("""{"enabled":true,"dir":"/tmp/shots","keepDays":30}"""), await GetScreenshotsAsync(client));
+        Assert.Equal<JToken>(JObject.Parse("""{"enabled":true,"dir":"/tmp/shots","keepDays":30}"""), await GetScreenshotsAsync(client), JToken.EqualityComparer);
 
         (await client.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=true&path=/tmp/other&isPathDefault=true&daysLimitValue=5", null)).EnsureSuccessStatusCode();
-        Assert.Equal(JObject.Parse("""{"enabled":true,"dir":null,"keepDays":5}"""), await GetScreenshotsAsync(client));
+        Assert.Equal<JToken>(JObject.Parse("""{"enabled":true,"dir":null,"keepDays":5}"""), await GetScreenshotsAsync(client), JToken.EqualityComparer);
 
         (await client.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=false", null)).EnsureSuccessStatusCode();
         using var restarted = server.Restart();
-        Assert.Equal(JObject.Parse("""{"enabled":false,"dir":null,"keepDays":5}"""), await GetScreenshotsAsync(restarted.Client()));
+        Assert.Equal<JToken>(JObject.Parse("""{"enabled":false,"dir":null,"keepDays":5}"""), await GetScreenshotsAsync(restarted.Client()), JToken.EqualityComparer);
     }
 
     [Fact]
     public async Task UnderOpenIdConnectOnlyEnabledIsShownAndNothingChanges()
     {
-        using var server = new TestServer(s => s["AuthenticationType"] = "OpenIdConnect");
+        using var server = new TestServer(s =>
+        {
+            s["AuthenticationType"] = "OpenIdConnect";
+            s["Screenshots"] = JObject.Parse("""{"Enabled":true,"Dir":"/tmp/shots","KeepDays":30}""");
+        });
         var client = server.Client();
 
-        (await client.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=true&path=/tmp/shots&isPathDefault=false&daysLimitValue=30", null)).EnsureSuccessStatusCode();
+        (await client.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=false", null)).EnsureSuccessStatusCode();
 
-        Assert.Equal(JObject.Parse("""{"enabled":false,"dir":null,"keepDays":null}"""), await GetScreenshotsAsync(client));
+        Assert.Equal<JToken>(JObject.Parse("""{"enabled":true,"dir":null,"keepDays":null}"""), await GetScreenshotsAsync(client), JToken.EqualityComparer);
     }
 
     [Fact]
@@ -71,7 +75,7 @@ public class SettingsTests
 
         Assert.Equal("attachment; filename=ManicTimeTrackerSettings.json", response.Content.Headers.ContentDisposition!.ToString());
         Assert.Equal("application/json", response.Content.Headers.ContentType!.MediaType);
-        Assert.Equal(JObject.Parse($$"""{"server":{"url":"{{server.Url}}"},"_override":"forbid"}"""), JObject.Parse(await response.Content.ReadAsStringAsync()));
+        Assert.Equal<JToken>(JObject.Parse($$"""{"server":{"url":"{{server.Url}}"},"_override":"forbid"}"""), JObject.Parse(await response.Content.ReadAsStringAsync()), JToken.EqualityComparer);
     }
 
     [Fact]

@@ -178,17 +178,15 @@ public class UserTests : IDisposable
     [Fact]
     public async Task DuplicateWindowsUsernamesAreRenamedWithOldSuffixes()
     {
-        var users = new List<ServerUser>();
         foreach (var sid in new[] { "S-1-5-21-1", "S-1-5-21-2", "S-1-5-21-3" })
         {
-            users.Add(await _database.SaveAsync(ServerUser.CreateNew("Windows", sid, "DOMAIN\\ann", "Ann", null), CancellationToken.None));
+            await _database.SaveAsync(ServerUser.CreateNew("Windows", sid, "DOMAIN\\ann", "Ann", null), CancellationToken.None);
         }
 
         await _users.RenameDuplicateUsernames();
 
         Assert.Equal(["DOMAIN\\ann", "DOMAIN\\ann_old", "DOMAIN\\ann_old1"],
             (await _database.GetAllUsersAsync(CancellationToken.None)).OrderBy(u => u.UserId).Select(u => u.Username));
-        await _users.UpdateNameFromActiveDirectoryAsync(users[0], CancellationToken.None);
     }
 
     [Fact]

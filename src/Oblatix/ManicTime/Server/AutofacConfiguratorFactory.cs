@@ -52,10 +52,6 @@ public class AutofacConfigurator(GlobalAppSettings appSettings, ServerStartupArg
         KeyMaterialLoader.LoadIv();
         var snapshot = appSettings.GetSnapshot();
         HostEnvironment.Type = snapshot.Get<HostEnvironmentType?>("HostEnvironment") ?? HostEnvironmentType.OnPremises;
-        if (StorageConfigurationStartupService.DefaultProviderName != "SQLite")
-        {
-            throw new NotSupportedException("Storage provider: " + StorageConfigurationStartupService.DefaultProviderName);
-        }
 
         var builder = new ContainerBuilder();
         builder.Populate(new ServiceCollection());

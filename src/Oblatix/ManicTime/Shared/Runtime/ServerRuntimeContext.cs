@@ -2,7 +2,6 @@ namespace Oblatix.ManicTime.Shared.Runtime;
 
 public class ServerRuntimeContext
 {
-    public DateTime StartedAt { get; } = DateTime.UtcNow;
 }
 
 public enum HostEnvironmentType
