@@ -31,9 +31,8 @@ public class UserTests : IDisposable
     private async Task<ServerUser> JoinAsync(string name) =>
         (await _users.GetOrCreateUserAsync(new HeaderUserSource(name), CancellationToken.None)).User;
 
-    private Task<ServerUser> ReadAsync(int userId) =>
-        _database.GetAsync(UserDatabaseQuery.All.WithUserIds(userId) with { IncludeMarkedAsDeleted = true }, CancellationToken.None)
-            .ContinueWith(t => t.Result.Single());
+    private async Task<ServerUser> ReadAsync(int userId) =>
+        (await _database.ReadUncachedUsersAsync(CancellationToken.None)).Single(u => u.UserId == userId);
 
     private async Task<ServerUser> SaveManicTimeUserAsync(string name, Func<ServerUser, ServerUser>? change = null) =>
         await _database.SaveAsync((change ?? (u => u))(ServerUser.CreateNew("ManicTime", name, name, name, null)), CancellationToken.None);

@@ -42,7 +42,7 @@ public class WebHost(ILifetimeScope lifetimeScope, GlobalAppSettings globalAppSe
                 .UseUrls(Url)
                 .ConfigureServices(services => services.AddMvc().ConfigureApplicationPartManager(manager =>
                 {
-                    foreach (var assembly in additionalControllerAssemblies.Prepend(typeof(WebHost).Assembly))
+                    foreach (var assembly in additionalControllerAssemblies)
                     {
                         manager.ApplicationParts.Add(new Microsoft.AspNetCore.Mvc.ApplicationParts.AssemblyPart(assembly));
                     }

@@ -63,12 +63,8 @@ public class ServerUser
         u.LockedAt = DateTime.UtcNow;
     });
 
-    public ServerUser ResetPassword(string passwordHash, string token, string cookieSecret) => With(u =>
-    {
-        u.SetSecrets(passwordHash, token, cookieSecret);
-        u.PasswordResetSecret = null;
-        u.PasswordResetDate = null;
-    });
+    public ServerUser ResetPassword(string passwordHash, string token, string cookieSecret) =>
+        With(u => u.SetSecrets(passwordHash, token, cookieSecret)).RemoveResetPassword();
 
     public ServerUser ResetPasswordHard(string passwordHash, string token, string cookieSecret) =>
         ResetPassword(passwordHash, token, cookieSecret);

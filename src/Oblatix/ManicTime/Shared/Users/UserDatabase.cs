@@ -6,8 +6,7 @@ using Oblatix.ManicTime.Shared.Teams;
 namespace Oblatix.ManicTime.Shared.Users;
 
 /// <summary>
-/// All users that are not marked as deleted, archived ones included, unless a with-expression says
-/// otherwise.
+/// Users that are not marked as deleted; archived ones are included unless IncludeArchived is false.
 /// </summary>
 public record UserDatabaseQuery
 {
@@ -17,7 +16,6 @@ public record UserDatabaseQuery
     public string? UserType { get; init; }
     public string? UserKey { get; init; }
     public bool IncludeArchived { get; init; } = true;
-    public bool IncludeMarkedAsDeleted { get; init; }
 
     public UserDatabaseQuery WithUserTypeAndKey(string userType, string userKey) =>
         this with { UserType = userType, UserKey = userKey };
@@ -29,7 +27,7 @@ public record UserDatabaseQuery
         (UserType == null || user.UserType == UserType) &&
         (UserKey == null || user.UserKey == UserKey) &&
         (IncludeArchived || !user.Archived) &&
-        (IncludeMarkedAsDeleted || !user.Deleted);
+        !user.Deleted;
 }
 
 public interface IUserDatabase
