@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Xml;
 using System.Xml.Linq;
 
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
@@ -64,9 +66,10 @@ class FileXmlRepository:IXmlRepository
         {
             this.logger.LogError(ex, "Exception deserializing data protection xml file '{FilePath}'", filePath);
 
-            // A file that cannot be read or decompressed is deleted after logging, so it is not
-            // retried on the next read.
-            File.Delete(filePath);
+            // A file that cannot be decrypted, decompressed or parsed is deleted after logging, so it
+            // is not retried on the next read; one that cannot be read now (locked, say) is kept.
+            if(ex is CryptographicException or InvalidDataException or XmlException)
+                File.Delete(filePath);
         }
 
 

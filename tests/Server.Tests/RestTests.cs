@@ -58,6 +58,11 @@ public class RestTests
 
         Assert.Equal("payload", ((WebHost)restarted.Get<IWebHost>()).Services.GetRequiredService<IDataProtectionProvider>().CreateProtector("test").Unprotect(protectedText));
         Assert.Single(restarted.Get<IXmlRepository>().GetAllElements());
+        using (File.Open(keyFile, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Empty(restarted.Get<IXmlRepository>().GetAllElements());
+        }
+        Assert.True(File.Exists(keyFile));
         Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(keyFile)!, "broken.xml")));
         Assert.Throws<InvalidOperationException>(() => restarted.Get<IXmlRepository>().StoreElement(new System.Xml.Linq.XElement("key"), "../key"));
     }

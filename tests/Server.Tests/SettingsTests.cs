@@ -51,6 +51,8 @@ public class SettingsTests
         Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("ui-api/screenshotsSettings")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=false", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("ui-api/setup/checkUser?clientUsername=admin")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client(null).GetAsync("ui-api/screenshotsSettings")).StatusCode);
     }
 

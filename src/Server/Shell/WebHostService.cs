@@ -31,6 +31,7 @@ public class WebHostService : ServiceBase
             catch (Exception exception)
             {
                 LogError(exception);
+                Stop();
             }
         });
     }

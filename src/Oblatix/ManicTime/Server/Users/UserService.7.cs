@@ -44,7 +44,7 @@ namespace Oblatix.ManicTime.Server.Users
                 if (string.IsNullOrEmpty(manicTimeUser.LockSecret) || String.IsNullOrEmpty(manicTimeUser.Password) || string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
                     throw new ArgumentException("UnlockUser arguments are missing.");
 
-                var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false);
+                var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
                 var userToUnlock = users.SingleOrDefault();
 
                 if (userToUnlock is null || userToUnlock.LockSecret is null)

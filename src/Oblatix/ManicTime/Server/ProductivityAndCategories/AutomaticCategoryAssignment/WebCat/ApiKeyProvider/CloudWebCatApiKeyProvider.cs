@@ -42,7 +42,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
 				{
 					// Logs only when the value differs from the cached one, so an unchanged key
 					// after a settings change stays silent.
-					_logger.LogInformation(newApiKey == "" ? "WebCat API key is not set" : "WebCat API key has been set");
+					_logger.LogInformation(string.IsNullOrEmpty(newApiKey) ? "WebCat API key is not set" : "WebCat API key has been set");
 				}
 
 				_apiKey = newApiKey;

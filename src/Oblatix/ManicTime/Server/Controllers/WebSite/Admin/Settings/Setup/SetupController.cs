@@ -75,6 +75,8 @@ public class SetupController : Controller
     public async Task<object> CheckUser(string clientUsername, string clientPassword,
         bool updateClientPassword, CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ViewClientSetup);
+
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -130,6 +132,8 @@ public class SetupController : Controller
     [Route("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ViewClientSetup);
+
         Response.ContentType = MediaTypes.ApplicationJson;
         Response.Headers.Append("Content-Disposition",
             "attachment; filename=ManicTimeTrackerSettings.json");
