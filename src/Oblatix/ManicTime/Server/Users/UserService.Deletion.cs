@@ -17,7 +17,7 @@ public partial class UserService : IUserService
 {
     public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
     {
-        using var pd = Profiler.Task("UserService.Delete");
+        using var _ = Profiler.Task("UserService.Delete");
 
         // A missing or already-deleted user returns without error, so repeating the delete is
         // harmless and references are not cleared a second time.
@@ -44,21 +44,21 @@ public partial class UserService : IUserService
 
     private async Task RemoveCustomWorkTimesAsync(int userId, CancellationToken cancellationToken)
     {
-        var auth = _globalAppSettings.GetSnapshot();
+        var snapshot = _globalAppSettings.GetSnapshot();
         // Under OpenIdConnect with multitenancy the updater comes from GetUpdaterAsync; otherwise
         // the global-scope updater is used.
-        using var globalAppSettings = auth.AuthenticationType() == "OpenIdConnect" && auth.MultitenancyEnabled()
+        using var updater = snapshot.AuthenticationType() == "OpenIdConnect" && snapshot.MultitenancyEnabled()
             ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
             : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
-        var workTimeCustomWorkTime = globalAppSettings.GetWorkTimeCustomWorkTime();
-        var array = workTimeCustomWorkTime.Where((CustomWorkTimeSettings x) => x.UserId == userId).ToArray();
+        var customWorkTimes = updater.GetWorkTimeCustomWorkTime();
+        var userCustomWorkTimes = customWorkTimes.Where(x => x.UserId == userId).ToArray();
         // Commit only when something was removed, so users without custom work times cause no
         // settings write.
-        if (array.Any())
+        if (userCustomWorkTimes.Any())
         {
-            workTimeCustomWorkTime.RemoveRange(array);
-            globalAppSettings.SetWorkTimeCustomWorkTime(workTimeCustomWorkTime);
-            await globalAppSettings.CommitAsync(cancellationToken).ConfigureAwait(false);
+            customWorkTimes.RemoveRange(userCustomWorkTimes);
+            updater.SetWorkTimeCustomWorkTime(customWorkTimes);
+            await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -66,9 +66,9 @@ public partial class UserService : IUserService
     {
         // Timelines are deleted one at a time; a failure stops the loop and leaves later timelines
         // in place.
-        foreach (var item in (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(x => x.UserId == userId))
+        foreach (var timeline in (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(x => x.UserId == userId))
         {
-            await _timelineService.DeleteTimelineAsync(item.TimelineKey, "DeleteUser", (SystemEnvironment?)null, cancellationToken).ConfigureAwait(false);
+            await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", null, cancellationToken).ConfigureAwait(false);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Oblatix.ManicTime.Server.Users
 	{
 		public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken = default)
 		{
-			using var task = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync", null);
+			using var _ = Profiler.Task("UserService.RemoveAllExpiredPasswordResetsAsync", null);
 
 			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All, cancellationToken).ConfigureAwait(false);
 			foreach (var user in users.Where(a => a.PasswordResetSecret != null
@@ -29,14 +29,12 @@ namespace Oblatix.ManicTime.Server.Users
 			if (String.IsNullOrEmpty(manicTimeUser.LockSecret))
 				throw new ArgumentException("LockUser arguments are missing.");
 
-			var getUsersResult = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false));
-			var foundUser = getUsersResult.SingleOrDefault();
+			var foundUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
 			if (foundUser == null)
 				return null;
 
-			var lockedUser = foundUser.Lock(TripleDesCipher.Encrypt(manicTimeUser.LockSecret!));
-			var saveResult = await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
-			return saveResult;
+			var lockedUser = foundUser.Lock(TripleDesCipher.Encrypt(manicTimeUser.LockSecret));
+			return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
 		}
 	}
 }

@@ -49,11 +49,10 @@ namespace Oblatix.ManicTime.Server.Users
                 int currentUserId,
                 CancellationToken cancellationToken = default)
         {
-            var resetTokenSettings = _globalAppSettings.GetSnapshot();
-            string idleUserDeleteSettings = resetTokenSettings.AuthenticationType();
+            string authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
             bool isUserLimitReached = !await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
             var usersOperationBuilder = new UsersAllowedOperationsBuilder(
-                new UserAllowedOperationsBuilder(idleUserDeleteSettings, currentUserId, isUserLimitReached));
+                new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserLimitReached));
             return users.ToDictionary(a => a.UserId, usersOperationBuilder.Build);
         }
 

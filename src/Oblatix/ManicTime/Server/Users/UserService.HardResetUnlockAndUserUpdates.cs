@@ -29,9 +29,7 @@ namespace Oblatix.ManicTime.Server.Users
                 var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
 
                 user = user.ResetPasswordHard(passwordHash, token, cookieSecret);
-                var serverUser = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-
-                return serverUser;
+                return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -101,8 +99,7 @@ namespace Oblatix.ManicTime.Server.Users
                     return null;
 
                 user = user.SetPrimaryTeamId(primaryTeamId);
-                user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-                return user;
+                return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
             }
         }
     }

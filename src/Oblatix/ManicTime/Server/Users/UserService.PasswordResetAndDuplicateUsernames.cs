@@ -68,11 +68,11 @@ public partial class UserService : IUserService
             var i = 0;
             foreach (var user in matchingServerUsers.Where(a => a != activeUser))
             {
-                var username2 = user.Username + "_old" + (i == 0 ? "" : i.ToString());
-                await _userDatabase.SaveAsync(user.Update(username2, user.DisplayName, user.UserKey, null), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                var newUsername = user.Username + "_old" + (i == 0 ? "" : i.ToString());
+                await _userDatabase.SaveAsync(user.Update(newUsername, user.DisplayName, user.UserKey, null), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 
-                ApplicationLog.WriteInfo($"User with id {user.UserId} renamed from {user.Username} to {username2}.");
-                i = i + 1;
+                ApplicationLog.WriteInfo($"User with id {user.UserId} renamed from {user.Username} to {newUsername}.");
+                i++;
             }
         }
     }

@@ -114,7 +114,7 @@ public partial class UserService(
                 continue;
             }
 
-            System.Security.Principal.SecurityIdentifier sid;
+            SecurityIdentifier sid;
             try
             {
                 sid = new(user.Username);
@@ -174,7 +174,7 @@ public partial class UserService(
         {
             try
             {
-                var sid = new System.Security.Principal.SecurityIdentifier(user.Username);
+                var sid = new SecurityIdentifier(user.Username);
                 usersWithSid.Add((user, sid.Value));
             }
             catch (ArgumentException)
@@ -220,7 +220,7 @@ public partial class UserService(
         var updatedUsers = new HashSet<ServerUser>();
         foreach (var group in usernameGroups)
         {
-            System.Security.Principal.SecurityIdentifier sid;
+            SecurityIdentifier sid;
             try
             {
                 sid = new(group.Key);
@@ -280,13 +280,13 @@ public partial class UserService(
         var deletedAdUsers = freshUsers
             .Where(u => u.IsAdUser && u.Deleted)
             .ToList();
-        var activeAdUsersSet = freshUsers
+        var activeAdUsers = freshUsers
             .Where(u => u.IsAdUser && !u.Deleted)
             .ToList();
 
         foreach (var deletedUser in deletedAdUsers)
         {
-            System.Security.Principal.SecurityIdentifier sid;
+            SecurityIdentifier sid;
             try
             {
                 sid = new(deletedUser.Username);
@@ -297,9 +297,9 @@ public partial class UserService(
             var sidStr = sid.Value;
             // SIDs are compared in their normalized form because stored usernames may differ in
             // format or case.
-            var hasActive = activeAdUsersSet.Any(u =>
+            var hasActive = activeAdUsers.Any(u =>
             {
-                try { return new System.Security.Principal.SecurityIdentifier(u.Username).Value == sidStr; }
+                try { return new SecurityIdentifier(u.Username).Value == sidStr; }
                 catch (ArgumentException) { return false; }
             });
 
@@ -355,9 +355,8 @@ public partial class UserService(
                 cancellationToken)
             .ConfigureAwait(false);
 
-        var actualUserSource = userSource;
         var user = await userDatabase
-            .TryGetUserAsync(actualUserSource, cancellationToken)
+            .TryGetUserAsync(userSource, cancellationToken)
             .ConfigureAwait(false);
 
         // check if username has changed
@@ -376,7 +375,7 @@ public partial class UserService(
             string? existingUsername = null;
             try
             {
-                existingUsername = new System.Security.Principal.SecurityIdentifier(userSource.Username).Value;
+                existingUsername = new SecurityIdentifier(userSource.Username).Value;
                 var uncached = await userDatabase
                     .ReadUncachedUsersAsync(cancellationToken)
                     .ConfigureAwait(false);
@@ -391,7 +390,7 @@ public partial class UserService(
                     if (usernameMatch.Deleted)
                     {
                         await userDatabase
-                            .UpsertFreshUserRecordAsync(usernameMatch, actualUserSource, cancellationToken)
+                            .UpsertFreshUserRecordAsync(usernameMatch, userSource, cancellationToken)
                             .ConfigureAwait(false);
                     }
                 }
@@ -420,7 +419,7 @@ public partial class UserService(
             // first if it is soft-deleted, and then retries GetOrCreateAsync once. Any other
             // exception, or a violation with no matching row, is rethrown.
             user ??= await userDatabase
-                .GetOrCreateAsync(actualUserSource, cancellationToken)
+                .GetOrCreateAsync(userSource, cancellationToken)
                 .ConfigureAwait(false);
         }
         catch (Exception ex) when (
@@ -433,19 +432,19 @@ public partial class UserService(
                 .ReadUncachedUsersAsync(cancellationToken)
                 .ConfigureAwait(false);
             var conflicting = uncached.FirstOrDefault(u =>
-                string.Equals(u.Username, actualUserSource.Username, StringComparison.OrdinalIgnoreCase) ||
-                u.UserSourceGuid == actualUserSource.UserSourceGuid);
+                string.Equals(u.Username, userSource.Username, StringComparison.OrdinalIgnoreCase) ||
+                u.UserSourceGuid == userSource.UserSourceGuid);
 
             if (conflicting is not null)
             {
                 if (conflicting.Deleted)
                 {
                     await userDatabase
-                        .UpsertFreshUserRecordAsync(conflicting, actualUserSource, cancellationToken)
+                        .UpsertFreshUserRecordAsync(conflicting, userSource, cancellationToken)
                         .ConfigureAwait(false);
                 }
                 user = await userDatabase
-                    .GetOrCreateAsync(actualUserSource, cancellationToken)
+                    .GetOrCreateAsync(userSource, cancellationToken)
                     .ConfigureAwait(false);
             }
             else
@@ -538,7 +537,7 @@ public partial class UserService(
         var joinedUserAssignmentResult = JoinedUserAssignmentResult.AlwaysOk;
         // A user counts as "created" when it has neither a lock time nor an invitation token.
         // Otherwise it is logged as "restored".
-        var loggedAtStatus = $"User '{user.Username}': {(user.LockedAt == default && user.InvitationToken == default ? "created" : "restored")}";
+        var logMessage = $"User '{user.Username}': {(user.LockedAt == default && user.InvitationToken == default ? "created" : "restored")}";
 
         TeamSetting? primaryTeamSettings = default;
 
@@ -576,7 +575,7 @@ public partial class UserService(
                     .SaveAsync(user, cancellationToken)
                     .ConfigureAwait(false);
 
-                loggedAtStatus += $" and added to team {primaryTeam.Name}";
+                logMessage += $" and added to team {primaryTeam.Name}";
             }
             else
             {
@@ -601,10 +600,7 @@ public partial class UserService(
 
         if (anyAdministratorExists)
         {
-            if (loggedAtStatus != "$")
-            {
-                logger.LogInformation(loggedAtStatus);
-            }
+            logger.LogInformation(logMessage);
 
             return new(user, joinedUserAssignmentResult);
         }
@@ -621,15 +617,12 @@ public partial class UserService(
                 .ConfigureAwait(false);
 
             user.IsAdministratorByConfigurationFile = true;
-            loggedAtStatus += " as Administrator";
+            logMessage += " as Administrator";
             await userDatabase
                 .SaveAsync(user, cancellationToken)
                 .ConfigureAwait(false);
 
-            if (loggedAtStatus != "$")
-            {
-                logger.LogInformation(loggedAtStatus);
-            }
+            logger.LogInformation(logMessage);
 
             return new(user, joinedUserAssignmentResult);
         }
@@ -638,10 +631,7 @@ public partial class UserService(
         // automatically.
         if (globalAppSettings.GetValueOrDefault(SetupSettings.IsAnyAdministratorPromotedFromSetup, false))
         {
-            if (loggedAtStatus != "$")
-            {
-                logger.LogInformation(loggedAtStatus);
-            }
+            logger.LogInformation(logMessage);
 
             return new(user, joinedUserAssignmentResult);
         }
@@ -658,13 +648,13 @@ public partial class UserService(
                 .ConfigureAwait(false);
 
             user.IsAdministratorByConfigurationFile = true;
-            loggedAtStatus += " as Administrator";
+            logMessage += " as Administrator";
             await userDatabase
                 .SaveAsync(user, cancellationToken)
                 .ConfigureAwait(false);
         }
 
-        logger.LogInformation(loggedAtStatus);
+        logger.LogInformation(logMessage);
 
         return new(user, joinedUserAssignmentResult);
     }
