@@ -38,8 +38,7 @@ namespace Oblatix.ManicTime.Server.AppInsights
 
                 // Excluded types are joined into one comma-separated string, for example
                 // ["Event","Exception"] becomes "Event,Exception"; null passes no exclusions.
-                var chain1 = chain.UseSampling((double)settings.Percentage, settings.ExcludedTypes==null ? null : String.Join(",", settings.ExcludedTypes));
-                chain1.Build();
+                chain.UseSampling((double)settings.Percentage, settings.ExcludedTypes==null ? null : String.Join(",", settings.ExcludedTypes)).Build();
 
                 var logger = app.ApplicationServices.GetService<ILoggerFactory>().CreateLogger(typeof(AppInsightsConfigurationExtensions).FullName);
                 logger.LogInformation("Sampling enabled: " + settings.ToJson(Newtonsoft.Json.Formatting.None));

@@ -8,9 +8,9 @@ public static class UserServiceExtensions {
   /// </summary>
   public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService,
       ServerUser user, int currentUserId, CancellationToken cancellationToken = default) {
-    var returnValue = await userService.GetUserOperationsOfExistingUsersAsync(new[] { user }, currentUserId,
+    var operationsByUserId = await userService.GetUserOperationsOfExistingUsersAsync(new[] { user }, currentUserId,
         cancellationToken).ConfigureAwait(false);
 
-    return returnValue.Single().Value;
+    return operationsByUserId.Single().Value;
   }
 }

@@ -8,13 +8,10 @@ namespace Oblatix.ManicTime.Server.UserDataMoving.Target {
     public DateTimeOffset ScreenshotTime { get; set; }
     public long Sequence { get; set; }
 
-    /// <summary>
-    /// In the initializer the left name is the property and the right name is this parameter.
-    /// </summary>
-    public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId,
+    public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string environmentId,
         DateTimeOffset screenshotTime, long sequence) {
       return new() {
-          OpenIdConnectUserId = OpenIdConnectUserId,
+          OpenIdConnectUserId = openIdConnectUserId,
           EnvironmentId = environmentId,
           ScreenshotTime = screenshotTime,
           Sequence = sequence

@@ -25,9 +25,7 @@ namespace Oblatix.ManicTime.Server.Users.Filtering {
     }
 
     public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default) {
-      var returnValue = await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
-
-      return returnValue;
+      return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -64,18 +64,18 @@ public class ScreenshotsSettingsController : Controller
 
         if (screenshotsEnabled)
         {
-            using IGlobalAppSettingsUpdater _updater =
+            using IGlobalAppSettingsUpdater updater =
                 await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
 
-            _updater.SetScreenshotsSettings(new ScreenshotsSettings(true, isPathDefault ? null : path, null, daysLimitValue, true));
-            await _updater.CommitAsync(CancellationToken.None);
+            updater.SetScreenshotsSettings(new ScreenshotsSettings(true, isPathDefault ? null : path, null, daysLimitValue, true));
+            await updater.CommitAsync(CancellationToken.None);
         }
         else
         {
-            using IGlobalAppSettingsUpdater _updater =
+            using IGlobalAppSettingsUpdater updater =
                 await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
-            _updater.SetScreenshotsEnabled(screenshotsEnabled);
-            await _updater.CommitAsync(CancellationToken.None);
+            updater.SetScreenshotsEnabled(screenshotsEnabled);
+            await updater.CommitAsync(CancellationToken.None);
         }
     }
 }

@@ -58,7 +58,7 @@ public class SetupController : Controller
 
         try
         {
-            using var context = new System.DirectoryServices.AccountManagement.PrincipalContext(contextType, domain);
+            using var context = new PrincipalContext(contextType, domain);
 
             return context.ValidateCredentials(username, password);
         }
@@ -84,9 +84,7 @@ public class SetupController : Controller
                 return ClientValidStatus.Invalid;
             }
 
-            IGlobalAppSettingsSnapshot _snapshot = _globalAppSettings.GetSnapshot();
-
-            if (_snapshot.AuthenticationType() == "ManicTime")
+            if (_globalAppSettings.GetSnapshot().AuthenticationType() == "ManicTime")
             {
                 var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", clientUsername.ToLower()), cancellationToken);
 
