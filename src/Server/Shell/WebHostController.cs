@@ -70,10 +70,10 @@ public class WebHostController
                 });
                 ExecuteAndLogError(() =>
                 {
-                    var ct = new CancellationTokenSource();
-                    ct.CancelAfter(TimeSpan.FromMinutes(3));
+                    var cancellationTokenSource = new CancellationTokenSource();
+                    cancellationTokenSource.CancelAfter(TimeSpan.FromMinutes(3));
                     _startupServiceController?.StopAllServicesAsync(
-                        TimeSpan.FromMinutes(1), ct.Token).Wait(ct.Token);
+                        TimeSpan.FromMinutes(1), cancellationTokenSource.Token).Wait(cancellationTokenSource.Token);
                 });
             }
             ExecuteAndLogError(() => ProfilerController.Stop(_getAppTime));
@@ -84,11 +84,11 @@ public class WebHostController
         }
     }
 
-    private void ExecuteAndLogError(Action a)
+    private void ExecuteAndLogError(Action action)
     {
         try
         {
-            a();
+            action();
         }
         catch (Exception exception)
         {
@@ -154,12 +154,12 @@ public class WebHostController
         ApplicationLog.WriteInfo(new ApplicationStopLogEntry());
     }
 
-    private static void EnsureDirectoryExists(string dataDir)
+    private static void EnsureDirectoryExists(string path)
     {
-        if (!System.IO.Directory.Exists(dataDir))
+        if (!Directory.Exists(path))
         {
-            Console.WriteLine(@"Creating directory: {0}", dataDir);
-            System.IO.Directory.CreateDirectory(dataDir);
+            Console.WriteLine(@"Creating directory: {0}", path);
+            Directory.CreateDirectory(path);
         }
     }
 }
