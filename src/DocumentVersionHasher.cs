@@ -39,17 +39,16 @@ internal class DocumentVersionHasher
 		}
 
 		var metadatas = await _db.GetMetadataAsync("ManicTime", DocumentQuery.All).ToArrayAsync().ConfigureAwait(false);
-		// MinBy picks the earliest update time despite the variable name; an empty metadata set
-		// gives null.
-		var lastModified = metadatas.MinBy(md => md.UpdatedUtcTime);
+		// The earliest update time counts; an empty metadata set gives null.
+		var firstModified = metadatas.MinBy(md => md.UpdatedUtcTime);
 
-		if (lastModified == null)
+		if (firstModified == null)
 		{
 			_value = null;
 		}
 		else
 		{
-			var day = DateOnly.FromDateTime(lastModified.UpdatedUtcTime);
+			var day = DateOnly.FromDateTime(firstModified.UpdatedUtcTime);
 			// Only the day number is hashed, so times within the same UTC day give the same key.
 			var content = BitConverter.GetBytes(day.DayNumber);
 			_value = GetApiKeyFromBytes(content);

@@ -21,12 +21,12 @@ using Microsoft.Extensions.Logging;
 /// </summary>
 class FileXmlRepository:IXmlRepository
 {
-    private readonly IGlobalAppSettingsSnapshot ss;
+    private readonly IGlobalAppSettingsSnapshot appSettingsSnapshot;
     private readonly ILogger logger;
 
-    public FileXmlRepository(IGlobalAppSettingsSnapshot ss, ILoggerFactory loggerFactory)
+    public FileXmlRepository(IGlobalAppSettingsSnapshot appSettingsSnapshot, ILoggerFactory loggerFactory)
     {
-        this.ss=ss;
+        this.appSettingsSnapshot=appSettingsSnapshot;
         this.logger=loggerFactory.CreateLogger<ManicTimeAuthenticationModule>();
     }
 
@@ -58,9 +58,7 @@ class FileXmlRepository:IXmlRepository
     {
         try
         {
-            var fileContents=File.ReadAllBytes(filePath);
-            var element=XmlByteSerializer.Decompress(fileContents);
-            return element;
+            return XmlByteSerializer.Decompress(File.ReadAllBytes(filePath));
         }
         catch(Exception ex)
         {
@@ -106,6 +104,6 @@ class FileXmlRepository:IXmlRepository
 
     private DirectoryInfo GetDirectoryInfo()
     {
-        return new DirectoryInfo(Path.Combine(this.ss.DataDir(), DataProtectionSettings.Path));
+        return new DirectoryInfo(Path.Combine(this.appSettingsSnapshot.DataDir(), DataProtectionSettings.Path));
     }
 }
