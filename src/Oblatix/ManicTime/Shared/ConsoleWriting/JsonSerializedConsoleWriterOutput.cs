@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 namespace Oblatix.ManicTime.Shared.ConsoleWriting
 {
     /// <summary>
-    /// Конвертирует вывод ConsoleWriter'a в поток, в котором каждая строка - это JSON с пропертей LogEntry.
+    /// Turns ConsoleWriter's output into a stream in which each line is a JSON object with the entry's type and text.
     /// </summary>
     public class JsonSerializedConsoleWriterOutput : IConsoleWriterOutput
     {
